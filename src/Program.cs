@@ -59,8 +59,9 @@ namespace DranoTra.Load360
             Button refresh = MakeButton("Refresh", 0, delegate { if (planner.CoreWebView2 != null) planner.CoreWebView2.Reload(); });
             refresh.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             // 104 leaves the 86-pixel button plus an 18-pixel right margin; Resize keeps this
-            // offset.
-            refresh.Location = new Point(ClientSize.Width - 104, 13);
+            // offset. It is measured from the panel, whose docking later widens it and carries
+            // the anchored button along.
+            refresh.Location = new Point(top.Width - 104, 13);
             top.Controls.Add(refresh);
 
             status = new Label();
