@@ -23,6 +23,7 @@ namespace DranoTra.Load360
         readonly Microsoft.Web.WebView2.WinForms.WebView2 planner;
         readonly Label status;
         readonly string appUrl;
+        bool offline;
 
         internal Load360Window()
         {
@@ -125,7 +126,13 @@ namespace DranoTra.Load360
                 // Handlers are attached only after CoreWebView2 exists, since it is null until
                 // initialization completes.
                 planner.CoreWebView2.NewWindowRequested += OpenNewWindow;
-                planner.CoreWebView2.NavigationStarting += delegate { status.Text = "Loading..."; };
+                planner.CoreWebView2.NavigationStarting += delegate(object sender, Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs eventArgs)
+                {
+                    // The offline page, and Refresh's reload of it, start from a string rather than
+                    // an http or https address and keep the offline status.
+                    if (eventArgs.Uri.StartsWith("http", System.StringComparison.OrdinalIgnoreCase)) offline = false;
+                    if (!offline) status.Text = "Loading...";
+                };
                 planner.CoreWebView2.NavigationCompleted += NavigationCompleted;
                 Navigate("/app/");
             }
@@ -144,6 +151,7 @@ namespace DranoTra.Load360
 
         void NavigationCompleted(object sender, Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs eventArgs)
         {
+            if (offline) return;
             if (eventArgs.IsSuccess)
             {
                 status.Text = "Connected securely | Updates are delivered automatically";
@@ -155,6 +163,7 @@ namespace DranoTra.Load360
                 // The offline page is loaded as a string, so it needs no connection; Refresh then
                 // reloads it rather than the planner, while the top buttons navigate back to the
                 // service.
+                offline = true;
                 planner.NavigateToString(page);
             }
         }

@@ -78,6 +78,13 @@ namespace Microsoft.Web.WebView2.Core
         public bool IsZoomControlEnabled { get; set; }
     }
 
+    public class CoreWebView2NavigationStartingEventArgs : EventArgs
+    {
+        internal CoreWebView2NavigationStartingEventArgs(string uri) { Uri = uri; }
+
+        public string Uri { get; private set; }
+    }
+
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
         internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess) { IsSuccess = isSuccess; }
@@ -104,7 +111,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public CoreWebView2Settings Settings { get { return settings; } }
 
-        public event EventHandler NavigationStarting;
+        public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
 
@@ -112,7 +119,7 @@ namespace Microsoft.Web.WebView2.Core
         {
             lastUri = uri;
             lastString = null;
-            if (NavigationStarting != null) NavigationStarting(this, EventArgs.Empty);
+            if (NavigationStarting != null) NavigationStarting(this, new CoreWebView2NavigationStartingEventArgs(uri));
             bool success = true;
             try
             {
@@ -135,10 +142,13 @@ namespace Microsoft.Web.WebView2.Core
             else if (lastUri != null) Navigate(lastUri);
         }
 
+        // Like the runtime's, a page loaded from a string raises the navigation events and succeeds.
         internal void ShowString(string html)
         {
             lastString = html;
+            if (NavigationStarting != null) NavigationStarting(this, new CoreWebView2NavigationStartingEventArgs("about:blank"));
             view.Show(html, new Uri("about:blank"));
+            if (NavigationCompleted != null) NavigationCompleted(this, new CoreWebView2NavigationCompletedEventArgs(true));
         }
 
         internal void RequestNewWindow(string uri)

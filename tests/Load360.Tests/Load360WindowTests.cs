@@ -92,6 +92,9 @@ namespace DranoTra.Load360.Tests
             {
                 WaitFor(() => Status(window) == Offline);
                 Assert.Contains("Load 360 cannot connect", Page(window));
+                Click(window, "Refresh");
+                Assert.Equal(Offline, Status(window));
+                Assert.Contains("Load 360 cannot connect", Page(window));
             }
         }
 
