@@ -81,7 +81,7 @@ namespace DranoTra.Load360
             planner.CreationProperties = new Microsoft.Web.WebView2.WinForms.CoreWebView2CreationProperties();
             // The browser profile lives under local application data rather than beside the
             // executable, which may be in a read-only install folder.
-            planner.CreationProperties.UserDataFolder = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "DranoTra", "Load360");
+            planner.CreationProperties.UserDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DranoTra", "Load360");
 
             // Docked controls lay out in reverse order of adding, so the top panel and status bar
             // take their edges first and the browser fills the rest.
@@ -130,13 +130,13 @@ namespace DranoTra.Load360
                 {
                     // The offline page, and Refresh's reload of it, start from a string rather than
                     // an http or https address and keep the offline status.
-                    if (eventArgs.Uri.StartsWith("http", System.StringComparison.OrdinalIgnoreCase)) offline = false;
+                    if (eventArgs.Uri.StartsWith("http", StringComparison.OrdinalIgnoreCase)) offline = false;
                     if (!offline) status.Text = "Loading...";
                 };
                 planner.CoreWebView2.NavigationCompleted += NavigationCompleted;
                 Navigate("/app/");
             }
-            catch (System.Exception error)
+            catch (Exception error)
             {
                 ShowStartupError(error);
             }
@@ -178,12 +178,12 @@ namespace DranoTra.Load360
             if (!Uri.TryCreate(eventArgs.Uri, UriKind.Absolute, out target)) return;
             // Links on the same host as the service stay inside the embedded browser; the host
             // comparison ignores scheme and port.
-            if (Uri.TryCreate(appUrl, UriKind.Absolute, out home) && string.Equals(target.Host, home.Host, System.StringComparison.OrdinalIgnoreCase))
+            if (Uri.TryCreate(appUrl, UriKind.Absolute, out home) && string.Equals(target.Host, home.Host, StringComparison.OrdinalIgnoreCase))
             {
                 planner.CoreWebView2.Navigate(eventArgs.Uri);
             }
-            else if (string.Equals(target.Scheme, Uri.UriSchemeHttp, System.StringComparison.OrdinalIgnoreCase)
-                || string.Equals(target.Scheme, Uri.UriSchemeHttps, System.StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(target.Scheme, Uri.UriSchemeHttp, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(target.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase))
             {
                 ProcessStartInfo start = new ProcessStartInfo(target.AbsoluteUri);
                 start.UseShellExecute = true;
@@ -191,7 +191,7 @@ namespace DranoTra.Load360
             }
         }
 
-        void ShowStartupError(System.Exception error)
+        void ShowStartupError(Exception error)
         {
             status.Text = "The desktop component could not start.";
             MessageBox.Show(
@@ -206,20 +206,20 @@ namespace DranoTra.Load360
         {
             Uri address;
             return Uri.TryCreate(value, UriKind.Absolute, out address)
-                && (address.IsLoopback || string.Equals(address.Host, "localhost", System.StringComparison.OrdinalIgnoreCase));
+                && (address.IsLoopback || string.Equals(address.Host, "localhost", StringComparison.OrdinalIgnoreCase));
         }
 
         static string ReadAppUrl()
         {
-            string settings = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Load360.settings");
+            string settings = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Load360.settings");
             // A missing settings file falls back to the built-in service address; an existing file
             // must hold an http or https address or construction fails before the window exists.
             if (!File.Exists(settings)) return "https://planner-service.example";
             string value = File.ReadAllText(settings).Trim();
-            if (!value.StartsWith("http://", System.StringComparison.OrdinalIgnoreCase)
-                && !value.StartsWith("https://", System.StringComparison.OrdinalIgnoreCase))
+            if (!value.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
+                && !value.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             {
-                throw new System.InvalidOperationException("Load360.settings does not contain a valid service address.");
+                throw new InvalidOperationException("Load360.settings does not contain a valid service address.");
             }
             // Trailing slashes are removed so that appending paths such as "/app/" never produces
             // a double slash.
